@@ -32,8 +32,29 @@ namespace Microsoft.Office.Interop.Excel
             this.Workbooks[1].Activate();
         }
 
+        private XlCalculation calculation = XlCalculation.xlCalculationAutomatic;
+
+        /// <summary>
+        /// Set by a test: Excel refuses calls while it is busy, as it does while the user edits a
+        /// cell; the stand-in refuses reading Calculation.
+        /// </summary>
+        public bool Busy { get; set; }
+
         public Workbooks Workbooks { get; private set; }
-        public XlCalculation Calculation { get; set; } = XlCalculation.xlCalculationAutomatic;
+
+        public XlCalculation Calculation
+        {
+            get
+            {
+                if (this.Busy)
+                {
+                    throw new System.Runtime.InteropServices.COMException("Excel is busy.", -2147417846);
+                }
+                return this.calculation;
+            }
+            set { this.calculation = value; }
+        }
+
         public bool EnableEvents { get; set; } = true;
         public string Version { get { return "16.0"; } }
         public Workbook ActiveWorkbook { get; internal set; }
