@@ -16,28 +16,24 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlCalculation
     {
         xlCalculationAutomatic = -4105,
-        xlCalculationManual = -4135,
-        xlCalculationSemiautomatic = 2
+        xlCalculationManual = -4135
     }
 
     public class Application
     {
-        public Application(IEnumerable<string> workbookFiles)
-        {
-            this.Workbooks = new Workbooks(this);
-            foreach (string file in workbookFiles)
-            {
-                this.Workbooks.Open(file);
-            }
-            this.Workbooks[1].Activate();
-        }
-
         private XlCalculation calculation = XlCalculation.xlCalculationAutomatic;
 
-        /// <summary>
-        /// Set by a test: Excel refuses calls while it is busy, as it does while the user edits a
-        /// cell; the stand-in refuses reading Calculation.
-        /// </summary>
+        public Application(IEnumerable<string> workbookFiles)
+        {
+            this.Workbooks = new Workbooks();
+            foreach (string file in workbookFiles)
+            {
+                this.Workbooks.List.Add(new Workbook(this, Path.GetFullPath(file)));
+            }
+            this.Workbooks.List[0].Activate();
+        }
+
+        /// <summary>Set by a test: a busy Excel, as while the user edits a cell, refuses reading Calculation.</summary>
         public bool Busy { get; set; }
 
         public Workbooks Workbooks { get; private set; }
@@ -62,34 +58,34 @@ namespace Microsoft.Office.Interop.Excel
         public object Selection { get { return this.ActiveWorkbook.Selection; } }
     }
 
-    public class Workbooks : IEnumerable
+    public class Collection<T> : IEnumerable
     {
-        private readonly List<Workbook> books = new List<Workbook>();
-        private readonly Application application;
-
-        internal Workbooks(Application application)
-        {
-            this.application = application;
-        }
-
-        public int Count { get { return this.books.Count; } }
-
-        public Workbook this[object index]
-        {
-            get { return index is int ? this.books[(int)index - 1] : this.books.First(b => b.Name.Equals((string)index, StringComparison.OrdinalIgnoreCase)); }
-        }
-
-        public Workbook Open(string fileName)
-        {
-            Workbook book = new Workbook(this.application, Path.GetFullPath(fileName));
-            this.books.Add(book);
-            return book;
-        }
+        internal readonly List<T> List = new List<T>();
 
         public IEnumerator GetEnumerator()
         {
-            return this.books.GetEnumerator();
+            return this.List.GetEnumerator();
         }
+    }
+
+    public class Workbooks : Collection<Workbook>
+    {
+        public Workbook this[object name]
+        {
+            get { return this.List.First(b => b.Name.Equals((string)name, StringComparison.OrdinalIgnoreCase)); }
+        }
+    }
+
+    public class Sheets : Collection<Worksheet>
+    {
+        public object this[object name]
+        {
+            get { return this.List.First(s => s.Name.Equals((string)name, StringComparison.OrdinalIgnoreCase)); }
+        }
+    }
+
+    public class Names : Collection<Name>
+    {
     }
 
     public interface Name
@@ -102,35 +98,6 @@ namespace Microsoft.Office.Interop.Excel
     {
         public string Name { get; set; }
         public string RefersTo { get; set; }
-    }
-
-    public class Names : IEnumerable
-    {
-        internal readonly List<Name> List = new List<Name>();
-
-        public int Count { get { return this.List.Count; } }
-
-        public IEnumerator GetEnumerator()
-        {
-            return this.List.GetEnumerator();
-        }
-    }
-
-    public class Sheets : IEnumerable
-    {
-        internal readonly List<Worksheet> List = new List<Worksheet>();
-
-        public int Count { get { return this.List.Count; } }
-
-        public object this[object index]
-        {
-            get { return index is int ? this.List[(int)index - 1] : this.List.First(s => s.Name.Equals((string)index, StringComparison.OrdinalIgnoreCase)); }
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return this.List.GetEnumerator();
-        }
     }
 
     public class Workbook
@@ -168,7 +135,7 @@ namespace Microsoft.Office.Interop.Excel
                     }
                 }
             }
-            this.ActiveSheet = (Worksheet)this.Worksheets[1];
+            this.ActiveSheet = this.Worksheets.List[0];
             this.Selection = selection == null ? this.ActiveSheet.get_Range("A1") : this.Locate(selection);
             this.ActiveSheet = this.Selection.Worksheet;
         }
@@ -320,19 +287,10 @@ namespace Microsoft.Office.Interop.Excel
         public object HasArray { get { return this.First.Array != null; } }
         public Range CurrentArray { get { return this.First.Array; } }
 
-        /// <summary>The first cell's value: its constant, a number as a double; null for a formula.</summary>
+        /// <summary>The first cell's constant; null for a formula, which the stand-in doesn't calculate.</summary>
         public object Value2
         {
-            get
-            {
-                string text = this.First.Text;
-                double number;
-                if (text.StartsWith("=") || text.Length == 0)
-                {
-                    return null;
-                }
-                return double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number) ? (object)number : text;
-            }
+            get { return (bool)this.HasFormula || this.First.Text.Length == 0 ? null : this.First.Text; }
         }
 
         public object Formula

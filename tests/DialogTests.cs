@@ -185,7 +185,7 @@ namespace FormulaConversionTool.Tests
             string[] lines = File.ReadAllLines(book);
             Assert.Contains("Sheet1!C3\t=BDP(A3,C1)", lines);
             Assert.Contains("Sheet1!E3\t=BDP(A1,\"PX_LAST\",\"EQY_FUND_CRNCY\",\"EUR\")", lines);
-            Assert.Contains("Sheet2!A2\t=BQUOTE(\"IBM US Equity\",\"PX_LAST\")", lines);
+            Assert.Contains("Sheet2!A1:B3\t{=BDH(\"IBM US Equity\",\"PX_LAST\",\"1/1/2024\",\"12/31/2024\")}", lines);
             Assert.Contains("Sheet1!E4\t=BLP(A1)", lines);
 
             this.Run("buttonAnalyze", DialogResult.None);
