@@ -92,7 +92,7 @@ namespace Talrotro.Excel.FormulaConverter
                         }
                     }
                 }
-                else if (FunctionMetadata.DDE_LINK.Equals(name + "|", StringComparison.OrdinalIgnoreCase))
+                else if (nameEnd < formula.Length && formula[nameEnd] == '|' && FunctionMetadata.DDE_LINK.Equals(name + "|", StringComparison.OrdinalIgnoreCase))
                 {
                     Match item = DDE_ITEM.Match(formula, nameEnd);
                     if (!item.Success)
