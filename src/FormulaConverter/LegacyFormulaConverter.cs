@@ -68,11 +68,12 @@ namespace Talrotro.Excel.FormulaConverter
                 List<string> arguments = new List<string>();
                 string[] rendered = null;
                 int next = nameEnd;
-                if (nameEnd < formula.Length && formula[nameEnd] == '(')
+                if (nameEnd < formula.Length && formula[nameEnd] == '(' && FunctionMetadata.NewName(name) != null)
                 {
+                    // Other calls are read on by the loop, so that legacy calls inside them are found.
                     int close = FormulaSyntax.ReadArguments(formula, nameEnd, arguments);
-                    bool legacy = FunctionMetadata.NewName(name) != null && (!name.Equals("RTD", StringComparison.OrdinalIgnoreCase)
-                        || (arguments.Count > 0 && FunctionMetadata.RTD_SERVER.Equals(FormulaSyntax.Unquote(arguments[0]), StringComparison.OrdinalIgnoreCase)));
+                    bool legacy = !name.Equals("RTD", StringComparison.OrdinalIgnoreCase)
+                        || (arguments.Count > 0 && FunctionMetadata.RTD_SERVER.Equals(FormulaSyntax.Unquote(arguments[0]), StringComparison.OrdinalIgnoreCase));
                     if (legacy)
                     {
                         // An array formula that is one BLP call gives one formula per security and field.
