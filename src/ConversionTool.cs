@@ -209,18 +209,24 @@ namespace Talrotro.Excel.FormulaConversionTool
 
 		/// <summary>
 		/// This runs on the worker thread. Every exception is logged here, so none escapes the
-		/// thread, and the Excel reference is released even on failure.
+		/// thread, and the Excel reference is released even on failure. When no Excel is reached,
+		/// AsyncComplete is posted here, as AsyncFindAndConvert never runs.
 		/// </summary>
 		private void AsyncFindAndConvertMain()
 		{
-			Microsoft.Office.Interop.Excel.Application app = ExcelInstance();
+			Microsoft.Office.Interop.Excel.Application app = null;
 			try
 			{
+				app = ExcelInstance();
 				this.AsyncFindAndConvert(app);
 			}
 			catch (System.Exception ex)
 			{
 				LOGGER.ErrorException("General exception during find/convert ", ex);
+				if (app == null && !IsDisposed)
+				{
+					this.BeginInvoke(asyncComplete);
+				}
 			}
 			finally
 			{
@@ -334,7 +340,7 @@ namespace Talrotro.Excel.FormulaConversionTool
 					// The active workbook is switched per sheet only when the Excel version is
 					// above 11. For example, "12.0" gives true and "11.0" gives false. A version
 					// that does not parse leaves it false.
-					hasMultipleAppData = float.Parse(version) > 11;
+					hasMultipleAppData = float.Parse(version, System.Globalization.CultureInfo.InvariantCulture) > 11;
 				}
 			}
 			catch (FormatException) { }
@@ -367,26 +373,31 @@ namespace Talrotro.Excel.FormulaConversionTool
 
 			// The prompt appears only when some book has conflicting names. Answering No skips
 			// every sheet, and the run still completes normally.
-			if (bookNames.Count == 0 || CheckProceedWithConversion(bookNames))
+			try
 			{
-				foreach (object sheet in sheets)
+				if (bookNames.Count == 0 || CheckProceedWithConversion(bookNames))
 				{
-					ExcelAddress address = new ExcelAddress((string)sheet, false);
-
-					if (hasMultipleAppData)
+					foreach (object sheet in sheets)
 					{
-						workbookUtil.SetActiveWorkbook(excelApp, address.Book);
-					}
+						ExcelAddress address = new ExcelAddress((string)sheet, false);
 
-					FindAndConvert(excelApp, address, conversionOutput);
+						if (hasMultipleAppData)
+						{
+							workbookUtil.SetActiveWorkbook(excelApp, address.Book);
+						}
+
+						FindAndConvert(excelApp, address, conversionOutput);
+					}
 				}
 			}
-
-			// The workbook that was active before the run is restored only when it was saved
-			// above.
-			if (hasMultipleAppData)
+			finally
 			{
-				workbookUtil.RestoreDefault(excelApp);
+				// The workbook that was active before the run is restored only when it was saved
+				// above, also when a sheet's conversion failed.
+				if (hasMultipleAppData)
+				{
+					workbookUtil.RestoreDefault(excelApp);
+				}
 			}
 		}
 

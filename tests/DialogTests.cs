@@ -207,6 +207,18 @@ namespace FormulaConversionTool.Tests
         }
 
         [Fact]
+        public void NoExcel_AnalyzeEndsAndOffersAnalyzeAgain()
+        {
+            this.tool = new ConversionTool(new string[0]);
+            this.tool.Show();
+
+            this.Run("buttonAnalyze", DialogResult.None);
+
+            Assert.Null(this.Field<Thread>("convertThread"));
+            Assert.True(this.Field<Button>("buttonAnalyze").Enabled);
+        }
+
+        [Fact]
         public void Help_ShowsTheTopicThroughTheAddInAndF1ThroughTheHelpFile()
         {
             this.Open(this.Book("Book1.txt"));
