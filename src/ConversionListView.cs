@@ -98,12 +98,12 @@ namespace Talrotro.Excel.FormulaConversionTool
         {
             new ExcelAddress(address, false);
             string[] converted;
-            bool succeeded = true;
+            bool failed = true;
 
             try
             {
                 converted = formulaConverter.Convert(formulaCountLimit);
-                succeeded = false;
+                failed = false;
             }
             catch (ArgumentOutOfRangeException e)
             {
@@ -135,11 +135,11 @@ namespace Talrotro.Excel.FormulaConversionTool
                         address,
                         formulaConverter.OriginalIsArray ? "{" + formulaConverter.OriginalFormula + "}" : formulaConverter.OriginalFormula,
                         AssembleConverted(converted)
-                    }, succeeded ? 0 : 1);
+                    }, failed ? 0 : 1);
 
             // The tag drives ClearSuccessfulConversions, so it must stay consistent with the icon
             // index chosen above.
-            lvItem.Tag = succeeded ? string.Empty : GOOD;
+            lvItem.Tag = failed ? string.Empty : GOOD;
 
             // Output may be called from a worker thread; list items may only be added on the
             // thread that owns the control.
