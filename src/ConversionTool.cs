@@ -91,7 +91,7 @@ namespace Talrotro.Excel.FormulaConversionTool
 			calcMode = new ExcelCalculationMode(this.retryCount, this.retryInterval);
 			enableEventsMode = new ExcelEnableEvents(this.retryCount, this.retryInterval);
 
-			this.backBrush = new TextureBrush(Talrotro.Excel.FormulaConversionTool.Properties.Resources.BackgroundImage, WrapMode.Tile);
+			this.backBrush = new TextureBrush(Resources.BackgroundImage, WrapMode.Tile);
 			ActivateAction(args);
 		}
 
@@ -118,7 +118,7 @@ namespace Talrotro.Excel.FormulaConversionTool
 
 		private void buttonConvert_Click(object sender, System.EventArgs e)
 		{
-			ApiV3DataAdaptor.Metering.ToolMetering.SendMeteringTailAsync("formula_conversion");
+			ToolMetering.SendMeteringTailAsync("formula_conversion");
 			AsyncStart(ToolMode.Convert);
 		}
 
@@ -220,7 +220,7 @@ namespace Talrotro.Excel.FormulaConversionTool
 				app = ExcelInstance();
 				this.AsyncFindAndConvert(app);
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				LOGGER.ErrorException("General exception during find/convert ", ex);
 				if (app == null && !IsDisposed)
@@ -242,7 +242,7 @@ namespace Talrotro.Excel.FormulaConversionTool
 				// searched and rewritten. The finally block restores both settings, even after a
 				// COM failure.
 				this.calcMode.SaveDefaultMode(app);
-				this.calcMode.SetNewMode(app, Microsoft.Office.Interop.Excel.XlCalculation.xlCalculationManual);
+				this.calcMode.SetNewMode(app, XlCalculation.xlCalculationManual);
 
 				enableEventsMode.SaveDefaultMode(app);
 				enableEventsMode.SetNewMode(app, false);
@@ -322,7 +322,7 @@ namespace Talrotro.Excel.FormulaConversionTool
 			}
 			else if (this.convertThread != null)
 			{
-				throw new System.InvalidOperationException("Unrecognized selection range.");
+				throw new InvalidOperationException("Unrecognized selection range.");
 			}
 
 			bool hasMultipleAppData = false;
